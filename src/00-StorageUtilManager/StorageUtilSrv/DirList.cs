@@ -1,0 +1,12 @@
+using System.ServiceProcess;
+
+namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
+{
+    class DirList
+    {
+        public DirList()
+        {
+
+        }
+    }
+}
