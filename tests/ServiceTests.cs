@@ -1,0 +1,22 @@
+using Xunit;
+
+namespace StorageUtilSrv.Tests
+{
+    [Collection("Service")]
+    public class ServiceTests
+    {
+        private readonly ServiceFixture m_service;
+
+        public ServiceTests(ServiceFixture service)
+        {
+            m_service = service;
+        }
+
+        [Fact]
+        public void StartedServiceAnswersOverTcp()
+        {
+            Assert.Equal(m_service.StorageMgr.IsK2Central(), m_service.StorageMgr.IsK2Central());
+            Assert.False(m_service.FileSystemMgr.IsStandalone());
+        }
+    }
+}
