@@ -26,7 +26,14 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
         public StorageMgr()
         {
-            m_nVendorCount = 0;
+            for (m_nVendorCount = 0; m_nVendorCount < DiskUtil.VendorCount; m_nVendorCount++)
+            {
+                m_diskUtils[m_nVendorCount] = new DiskUtil(m_nVendorCount);
+            }
+            m_doc = new XmlDocument();
+            m_doc.LoadXml("<ns:Data xmlns:ns=\"x-schema:#Schema1\"/>");
+            m_manager = new XmlNamespaceManager(m_doc.NameTable);
+            m_manager.AddNamespace("ns", "x-schema:#Schema1");
         }
 
         public void BindLun(string vendorName,
@@ -466,6 +473,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         public string PopulateStorageTree()
         {
             XmlNode node = m_doc.SelectSingleNode("//ns:Data", m_manager);
+            node.RemoveAll();
             for (int i = 0; i < m_nVendorCount; i++)
             {
                 CreateSingleVendorXml(i, node);
@@ -646,7 +654,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                                                 int status0;
                                                 int status1;
                                                 double progress;
-                                                du.GetLunAttributes(controllerId, diskNumber, out status0, out status1, out progress);
+                                                du.GetLunAttributes(parentController, diskNumber, out status0, out status1, out progress);
                                                 if ((status0 == 1) || (status0 == 3))
                                                 {
                                                     du.SetLdWriteCache(parentController, diskNumber, setting);
