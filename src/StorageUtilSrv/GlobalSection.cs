@@ -524,7 +524,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 if (intThreadPool < intConnections*2)
                     intThreadPool = intConnections*2;
                 else
-                    intThreadPool = 128;
+                    intThreadPool = Math.Max(128, intConnections*2);
                 threadPoolSize = intThreadPool.ToString();
                 return true;
             }
