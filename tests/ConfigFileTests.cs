@@ -14,6 +14,12 @@ namespace StorageUtilSrv.Tests
     {
         public ConfigFileTests()
         {
+            InstallSnfs();
+        }
+
+        /// <summary>What an SNFS installation holds in the registry, as the in-process tests need.</summary>
+        internal static void InstallSnfs()
+        {
             using (RegistryKey key = Registry.LocalMachine.CreateSubKey(Utils.SNFS_REGISTRY_LOCATION))
             {
                 key.SetValue(Utils.SNFS_REGISTRY_REVISION_KEY, "5.4.2");

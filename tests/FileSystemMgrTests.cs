@@ -3,6 +3,7 @@ using System.Collections;
 using System.IO;
 using System.Linq;
 using IxmeZo.Mseries.Security;
+using IxmeZo.Utility.StorageUtility.StorageUtilSrv;
 using IxmeZo.Utility.StorageUtility.StorageUtilSrvInterfaces;
 using Xunit;
 
@@ -58,11 +59,9 @@ namespace StorageUtilSrv.Tests
             return cfg;
         }
 
-        private static T Throws<T>(Action call, string message) where T : Exception
+        private static void Throws<T>(Action call, string message) where T : Exception
         {
-            T exc = Assert.Throws<T>(call);
-            Assert.Contains(message, exc.Message);
-            return exc;
+            Assert.Contains(message, Assert.Throws<T>(call).Message);
         }
 
         [Fact]
@@ -70,6 +69,27 @@ namespace StorageUtilSrv.Tests
         {
             Assert.False(Fs.IsStandalone());
             Assert.Equal(1, Fs.GetSystemType());
+        }
+
+        [Theory]
+        [InlineData(@"PCI\VEN_1FCA&DEV_0010&SUBSYS_00101FCA&REV_01", 0)]
+        [InlineData(@"pci\ven_1fca&dev_219a&subsys_219a1fca&rev_01", 0)]
+        [InlineData(@"PCI\VEN_8086&DEV_1533&SUBSYS_00008086&REV_03", 1)]
+        public void J3_ASummitIsKnownByItsCard(string device, int systemType)
+        {
+            // In-process: the WMI stand-in lists the devices of STORAGEUTIL_PNP_DEVICES.
+            ConfigFileTests.InstallSnfs();
+            Environment.SetEnvironmentVariable("STORAGEUTIL_PNP_DEVICES", @"ACPI\PNP0A08\0;" + device);
+            try
+            {
+                FileSystemMgr mgr = new FileSystemMgr();
+                Assert.Equal(systemType, mgr.GetSystemType());
+                Assert.Equal(systemType == 0, mgr.IsStandalone());
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("STORAGEUTIL_PNP_DEVICES", null);
+            }
         }
 
         [Fact]
@@ -232,13 +252,13 @@ namespace StorageUtilSrv.Tests
             try
             {
                 Throws<Exception>(() => Fs.ExpandFsEx(cfg, newCfg), "The cfg file has been reverted");
-                Throws<AuthenticationException>(() => { ServiceFixture.SignIn(null); Fs.ExpandFsEx(cfg, newCfg); }, "No user credentials");
             }
             finally
             {
                 ServiceFixture.SignIn(null);
             }
             Assert.Equal(cfg, Fs.GetCnfgFile());
+            Throws<AuthenticationException>(() => Fs.ExpandFsEx(cfg, newCfg), "No user credentials found.");
         }
 
         [Fact]

@@ -788,7 +788,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             if (!strResult.StartsWith(strMessage))
             {
-                throw new System.Exception("The command failed with message: " + strMessage);
+                throw new System.Exception("The command failed with message: " + strResult);
             }   
         }
 

@@ -6,8 +6,8 @@ It keeps its state in plain files:
   $STORAGEUTIL_SCRATCH/drives.labels  the SNFS labels written on them, one a line: serial label sectors
   $STORAGEUTIL_SCRATCH/drives.volumes their Windows volumes, which the diskpart stand-in makes
   <install>/data/<fs>/state           a made file system: its disks, its state (stopped, started, active), its clients
-and reads <install>/config/<fs>.cfg. Windows paths in the arguments are mapped as MONO_IOMAP maps them; the output
-lines end in CRLF, as on Windows.
+and reads <install>/config/<fs>.cfg. cvlabel's -f (no questions asked) and -G change nothing here. Windows paths in
+the arguments are mapped as MONO_IOMAP maps them; the output lines end in CRLF, as on Windows.
 """
 import os, re, socket, sys
 
@@ -76,9 +76,10 @@ def cvlabel(args):
     if "u" in flags:  # unlabel the drives named (by label or PhysicalDriveN)
         for name in operands:
             for d in drives():
-                if labelled.get(d["serial"], ("",))[0] == name or "PhysicalDrive%d" % d["num"] == name:
+                label = labelled.get(d["serial"])
+                if label and name in (label[0], "PhysicalDrive%d" % d["num"]):
                     del labelled[d["serial"]]
-                    out("Label %s removed from PhysicalDrive%d" % (name, d["num"]))
+                    out("Label %s removed from PhysicalDrive%d." % (label[0], d["num"]))
         write_labels(labelled)
         return
     # label the drives as the label file says: label PhysicalDriveN sectors
