@@ -60,15 +60,18 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             string[] lines = DiskPartRunScript(new string[] { "select disk " + diskNumber, "detail disk" }).Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             ArrayList volumes = new ArrayList();
             int header = Array.FindIndex(lines, line => line.Trim().StartsWith("Volume ###"));
-            // The dashes under the header give the columns: Volume ###, Ltr, Label, Fs, ...
-            MatchCollection columns = (header < 0) ? null : Regex.Matches(lines[header + 1], "-+");
-            for (int i = header + 2; header >= 0 && i < lines.Length; i++)
+            if (header >= 0)
             {
-                string line = lines[i].PadRight(lines[header + 1].Length);
-                VolumeInfo volume = new VolumeInfo();
-                volume.number = System.Convert.ToInt32(line.Substring(columns[0].Index, columns[0].Length).Trim().Substring("Volume ".Length));
-                volume.FS = line.Substring(columns[3].Index, columns[3].Length).Trim();
-                volumes.Add(volume);
+                // The dashes under the header give the columns: Volume ###, Ltr, Label, Fs, ...
+                MatchCollection columns = Regex.Matches(lines[header + 1], "-+");
+                for (int i = header + 2; i < lines.Length; i++)
+                {
+                    string line = lines[i].PadRight(lines[header + 1].Length);
+                    VolumeInfo volume = new VolumeInfo();
+                    volume.number = System.Convert.ToInt32(line.Substring(columns[0].Index, columns[0].Length).Trim().Substring("Volume ".Length));
+                    volume.FS = line.Substring(columns[3].Index, columns[3].Length).Trim();
+                    volumes.Add(volume);
+                }
             }
             return (VolumeInfo[])volumes.ToArray(typeof(VolumeInfo));
         }
