@@ -23,7 +23,6 @@ export MONO_REGISTRY_PATH=$scratch/registry
 export APPSERVER_LOG=${APPSERVER_LOG:-$scratch/AppServer.log}
 export PATH=$stubs/tools:$PATH
 export SANCOM_ENCLOSURE=$scratch/enclosure.txt; [ -e "$SANCOM_ENCLOSURE" ] || cp "$stubs/SanCom/enclosure.txt" "$SANCOM_ENCLOSURE"
-cd "$scratch" && ln -sfn / C:  # runs in the scratch folder, where drive C: is the root: C:\logs is /logs
 
 # regkey 'Software\Key' name=value ...: writes the key's values, unless the key is there already.
 regkey()
