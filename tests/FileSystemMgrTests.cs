@@ -127,6 +127,12 @@ namespace StorageUtilSrv.Tests
             Assert.Contains("[Disk localmetadata]\r\nStatus UP\r\nType localtype\r\nDeviceName localmetafile\r\n", cfg);
             Assert.Contains("Node localmetadata 0", cfg);
             Assert.Contains("WindowsSecurity\t\tNo", cfg);
+
+            // Isolated metadata with no disks given: the two LUNs, as cvlabel names them, hold the metadata and the journal.
+            WriteDrives(Lun(1, Small, "20000009910A0000"), Lun(2, Small, "20000009910A0001"));
+            cfg = Fs.CreateConfigFilesEx(false, true, 100, new ArrayList(), true, "", "");
+            Assert.Contains("Node K2Disk0 0\r\n\r\n[StripeGroup JournalStripe]", cfg);
+            Assert.Contains("Node K2Disk1 0\r\n\r\n[StripeGroup VStripe]", cfg);
         }
 
         [Fact]

@@ -15,8 +15,7 @@ namespace StorageUtilSrv.Tests
         [Fact]
         public void StartedServiceAnswersOverTcp()
         {
-            Assert.Equal(m_service.StorageMgr.IsK2Central(), m_service.StorageMgr.IsK2Central());
-            Assert.False(m_service.FileSystemMgr.IsStandalone());
+            Assert.False(m_service.StorageMgr.IsStandalone());
         }
     }
 }

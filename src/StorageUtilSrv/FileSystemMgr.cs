@@ -1724,6 +1724,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 foreach (string[] array in m_logicalDisksList)
                 {
                     disksInfoList.Add(array);
+                    retList.Add(array);
                 }
             }
             else
