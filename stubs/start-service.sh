@@ -44,6 +44,8 @@ regkey 'Software\ADIC\CentraVision File System\1' "InstallDir=$scratch/snfs" Cvf
 regkey 'Software\IxmeZo\SNFS' DriveLetter=V
 for tool in cvlabel cvmkfs cvfsck cvupdatefs cvadmin; do ln -sf "$stubs/snfs/snfs.py" "$scratch/snfs/bin/$tool"; done
 [ -e "$scratch/drives" ] || cp "$stubs/snfs/drives" "$scratch/drives"
+# on a SAN, the file system servers: this machine
+[ -e "$scratch/snfs/config/fsnameservers" ] || uname -n > "$scratch/snfs/config/fsnameservers"
 for service in CvfsPM CvfsRPCPM; do [ -e "$scratch/services/$service" ] || echo Running > "$scratch/services/$service"; done
 cd "$scratch" && ln -sfn / C:  # runs in the scratch folder, where drive C: is the root: C:\logs is /logs
 mkdir -p V:                     # and V:, the SNFS file system's drive, a folder

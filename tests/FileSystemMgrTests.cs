@@ -55,7 +55,6 @@ namespace StorageUtilSrv.Tests
             Fs.LabelDrives();
             string cfg = Fs.CreateConfigFiles(false, true, 100, Fs.GetLogicalDisksInfo(), true, "K2Disk0", "K2Disk1", 0);
             Fs.CreateFileSystemWithoutLabeling(cfg, Host, 0);
-            File.WriteAllText(Path.Combine(Config, "fsnameservers"), Host + "\n");
             return cfg;
         }
 

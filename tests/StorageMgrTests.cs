@@ -102,11 +102,11 @@ namespace StorageUtilSrv.Tests
         public void J17_IdentifyAndStopIdentifyingDisksAndLuns()
         {
             m_sm.IdentifyDisks("K2-RC5", "Controller0", new ArrayList { "Disk5", "Disk6" });
-            m_sm.IdentifyLun("K2-RC5", "Controller0", "LUN0");
+            m_sm.IdentifyLun("K2-RC5", "Controller0", "RANK0");
             Assert.EndsWith("ident=1", Line("K2-RC5", "disk ctl=0 id=6 "));
             Assert.EndsWith("ident=1", Line("K2-RC5", "lun ctl=0 id=0 "));
             m_sm.StopIdentifyDisks("K2-RC5", "Controller0", new ArrayList { "Disk5", "Disk6" });
-            m_sm.StopIdentifyLun("K2-RC5", "Controller0", "LUN0");
+            m_sm.StopIdentifyLun("K2-RC5", "Controller0", "RANK0");
             Assert.EndsWith("ident=0", Line("K2-RC5", "disk ctl=0 id=6 "));
             Assert.EndsWith("ident=0", Line("K2-RC5", "lun ctl=0 id=0 "));
             Exception e = Assert.Throws<Exception>(() => m_sm.IdentifyDisks("K2-RC5", "Controller0", new ArrayList { "Disk9" }));
@@ -282,6 +282,7 @@ namespace StorageUtilSrv.Tests
             {
                 Assert.Equal("Can not bind the LUN based on the selected disks.", Assert.Throws<Exception>(bind).Message);
             }
+            Assert.Throws<Exception>(() => sm.BindLun(vendor, "Controller0", 1, new ArrayList(), 0, 1, 0, out token));
         }
 
         // Type|state|bind percentage|rebuild percentage, a percentage shown as n%

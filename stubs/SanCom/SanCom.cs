@@ -441,6 +441,10 @@ namespace Interop.SanCom
         // bindType: the RAID type, as GetLunAttributes gives it
         public void Bind(int bindType, Array disks, int fullBind, int lunsPerRank, int sysType, int sectorSize)
         {
+            if (disks.Length == 0)
+            {
+                throw new Exception("Cannot bind LUN " + m_lun + ": no disks given.");
+            }
             List<Rec> recs = m_du.Load();
             int taken = disks.Cast<int>().Except(m_du.Free(recs, m_controller)).DefaultIfEmpty(-1).First();
             if (taken >= 0)

@@ -333,7 +333,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 IDiskUtil du = GetCurrentDU(vendorName);
                 int nControllerNumber = System.Convert.ToInt32(controllerName.TrimStart("Controller".ToCharArray()));
-                int nLunNumber = System.Convert.ToInt32(lunName.TrimStart("LUN".ToCharArray()));
+                int nLunNumber = System.Convert.ToInt32(lunName.TrimStart("LUNRAK".ToCharArray()));
                 du.IdentLun(nControllerNumber, nLunNumber, 1);
             }
             catch (Exception e)
@@ -588,7 +588,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 IDiskUtil du = GetCurrentDU(vendorName);
                 int nControllerNumber = System.Convert.ToInt32(controllerName.TrimStart("Controller".ToCharArray()));
-                int nLunNumber = System.Convert.ToInt32(lunName.TrimStart("LUN".ToCharArray()));
+                int nLunNumber = System.Convert.ToInt32(lunName.TrimStart("LUNRAK".ToCharArray()));
                 du.IdentLun(nControllerNumber, nLunNumber, 0);
             }
             catch (Exception e)
