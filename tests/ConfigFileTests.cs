@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Linq;
 using System.Text.RegularExpressions;
 using IxmeZo.Utility.StorageUtility.StorageUtilSrv;
 using Microsoft.Win32;
@@ -37,11 +38,12 @@ namespace StorageUtilSrv.Tests
         }
 
         [Theory]
-        [InlineData(true, 0, false)]  // redundant: metadata and journal stripes of their own
-        [InlineData(false, 0, false)] // non-redundant: metadata on the local metadata file
-        [InlineData(true, 1, false)]  // custom level 1: metadata and journal in the media stripe
-        [InlineData(false, 0, true)]  // K2Central
-        public void ConfigurationSurvivesItsRoundTrip(bool redundant, int customLevel, bool k2Central)
+        [InlineData(true, 0, false, 100)]  // redundant: metadata and journal stripes of their own
+        [InlineData(false, 0, false, 100)] // non-redundant: metadata on the local metadata file
+        [InlineData(true, 1, false, 100)]  // custom level 1: metadata and journal in the media stripe
+        [InlineData(false, 0, true, 100)]  // K2Central
+        [InlineData(true, 0, false, 0)]    // no real-time I/O: no Rtios line
+        public void ConfigurationSurvivesItsRoundTrip(bool redundant, int customLevel, bool k2Central, int rtios)
         {
             if (k2Central)
             {
@@ -49,7 +51,7 @@ namespace StorageUtilSrv.Tests
             }
             try
             {
-                string cfg = new FileSystemMgr().CreateConfigFilesEx2(false, true, 100, Disks(), redundant, "K2Disk0", "K2Disk1", customLevel, 1, 1);
+                string cfg = new FileSystemMgr().CreateConfigFilesEx2(false, true, rtios, Disks(), redundant, "K2Disk0", "K2Disk1", customLevel, 1, 1);
                 ConfigFile file = new ConfigFile("/snfs", false, false, "fs");
                 file.SetConfigFile("/snfs", cfg, false, "fs");
                 // Custom level 1 writes "MetaData\tYes", read back as "MetaData Yes": the same to SNFS.
@@ -62,6 +64,19 @@ namespace StorageUtilSrv.Tests
                     Registry.LocalMachine.DeleteSubKeyTree("Software\\K2Central");
                 }
             }
+        }
+
+        // A disk or disk type that lacks a line is left out; the others are read
+        [Fact]
+        public void BlocksLackingALineAreLeftOut()
+        {
+            string cfg = new FileSystemMgr().CreateConfigFilesEx2(false, true, 100, Disks(), true, "K2Disk0", "K2Disk1", 0, 1, 1);
+            int sectors = cfg.LastIndexOf("Sectors ");
+            cfg = cfg.Remove(sectors, cfg.IndexOf("\r\n", sectors) + 2 - sectors).Replace("[Disk K2Disk5]\r\nStatus UP\r\n", "[Disk K2Disk5]\r\n");
+            ConfigFile file = new ConfigFile("/snfs", false, false, "fs");
+            file.SetConfigFile("/snfs", cfg, false, "fs");
+            Assert.Equal("DiskType0", string.Join(" ", file.GetDiskTypeSection().GetDiskTypeList().Cast<DiskType>().Select(t => t.GetDiskType())));
+            Assert.Equal("K2Disk0 K2Disk1 K2Disk2 K2Disk3 K2Disk4", string.Join(" ", file.GetDiskSection().GetDiskList().Cast<Disk>().Select(d => d.GetDiskName())));
         }
 
         [Fact]

@@ -159,6 +159,11 @@ namespace StorageUtilSrv.Tests
             Fs.ReinitializeFS();
             Assert.True(File.Exists(localMetadata));
             Assert.Contains("status active", File.ReadAllText(Path.Combine(m_service.Scratch, "snfs", "data", fs, "state")));
+
+            // fsutil cannot make the local metadata file where a folder stands: the creation stops there
+            File.Delete(localMetadata);
+            Directory.CreateDirectory(localMetadata);
+            Throws<Exception>(() => Fs.CreateFileSystem(cfg, "localhost", 1), "Failed to create the new local metadata file");
         }
 
         [Fact]

@@ -217,8 +217,8 @@ namespace StorageUtilSrv.Tests
         [Fact]
         public void J22_RebootGoesToTheWin32ShutdownCall()
         {
-            // advapi32's InitiateSystemShutdownEx cannot load under Mono: nothing reboots
-            Assert.Throws<DllNotFoundException>(() => m_sm.Reboot());
+            // The shutdown privilege first (kernel32's GetCurrentProcess), then advapi32's InitiateSystemShutdownEx: neither loads under Mono, nothing reboots
+            Assert.Contains("GetCurrentProcess", Assert.Throws<EntryPointNotFoundException>(() => m_sm.Reboot()).Message);
         }
     }
 
@@ -283,6 +283,16 @@ namespace StorageUtilSrv.Tests
                 Assert.Equal("Can not bind the LUN based on the selected disks.", Assert.Throws<Exception>(bind).Message);
             }
             Assert.Throws<Exception>(() => sm.BindLun(vendor, "Controller0", 1, new ArrayList(), 0, 1, 0, out token));
+        }
+
+        // A selection that goes on past the unbound LUN's disks is matched as far as they go; the controller refuses the rest
+        [Fact]
+        public void VendorStartBindCheckingStopsAtTheLunsLastDisk()
+        {
+            long token;
+            StorageMgr sm = Mgr("K2-RC5", Disk(0), Disk(1));
+            Exception e = Assert.Throws<Exception>(() => sm.BindLun("K2-RC5", "Controller0", 1, new ArrayList { "Disk0", "Disk1", "Disk2" }, 0, 1, 0, out token));
+            Assert.Equal("Cannot bind LUN 0: disk 2 is not free.", e.Message);
         }
 
         // Type|state|bind percentage|rebuild percentage, a percentage shown as n%

@@ -37,7 +37,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
                             int typeIndex = diskSection.IndexOf("Type");
 
-                            diskSection = diskSection.Substring(typeIndex + 4, diskSection.Length - typeIndex - 4);
+                            diskSection = (typeIndex < 0) ? "" : diskSection.Substring(typeIndex + 4, diskSection.Length - typeIndex - 4);
                             int typeEndIndex = diskSection.IndexOf("\r\n");
                             if (typeEndIndex > 0)
                             {
@@ -52,6 +52,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                         }
                     }
                 }
+                diskIndex = diskSection.IndexOf("[Disk");
             }
         }
 

@@ -38,7 +38,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
                             int iSectSizeIndex = diskTypeSection.IndexOf("SectorSize");
 
-                            diskTypeSection = diskTypeSection.Substring(iSectSizeIndex + 10, diskTypeSection.Length - iSectSizeIndex - 10);
+                            diskTypeSection = (iSectSizeIndex < 0) ? "" : diskTypeSection.Substring(iSectSizeIndex + 10, diskTypeSection.Length - iSectSizeIndex - 10);
                             int iSectSizeEnd = diskTypeSection.IndexOf("\r\n");
                             if (iSectSizeEnd > 0)
                             {
@@ -53,6 +53,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                         }
                     }
                 }
+                iTypeIndex = diskTypeSection.IndexOf("[DiskType");
             }
         }
 

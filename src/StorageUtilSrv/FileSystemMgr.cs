@@ -349,6 +349,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                         catch
                         {
                         }
+                        throw new System.Exception(" fsutil failed with exit code " + exitCode + ". " + streamResult);
                     }
                     else
                     {
@@ -367,6 +368,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                             catch
                             {
                             }
+                            throw new System.Exception(" fsutil failed with exit code " + exitCode + ". " + streamResult);
                         }
                     }
                 }
@@ -428,6 +430,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                         catch
                         {
                         }
+                        throw new System.Exception(" fsutil failed with exit code " + exitCode + ". " + streamResult);
                     }
                     else
                     {
@@ -446,6 +449,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                             catch
                             {
                             }
+                            throw new System.Exception(" fsutil failed with exit code " + exitCode + ". " + streamResult);
                         }
                     }
                 }
@@ -1809,8 +1813,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                     StopFsServices((string)servers[0]);
                 }
 
-                StopService("snmp", (string)servers[0]);
-                StopService("SvrMon", (string)servers[0]);
+                StopService("snmp", (string)servers[IsLocalMachine((string)servers[0]) ? 1 : 0]); // on the peer, as above
+                StopService("SvrMon", (string)servers[IsLocalMachine((string)servers[0]) ? 1 : 0]);
 
             }
             else
@@ -2364,7 +2368,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                     ArrayList luns = (ArrayList)lunGroupsHashTable[lunGroupKey];
                     int lunsPerPartialRank = luns.Count / configFileStripeGroupCount; // e.g. RAID 6 - with 8 luns/rank, 2 stripe groups, 4 disks go to each stripe group.
                     int lunsStartIndex = i * lunsPerPartialRank;
-                    int lunsStopIndex = lunsStartIndex + lunsPerPartialRank - 1;
+                    int lunsStopIndex = (i == configFileStripeGroupCount - 1) ? luns.Count - 1 : lunsStartIndex + lunsPerPartialRank - 1; // the last takes the rest
                     for (int lunIndex = lunsStartIndex; lunIndex <= lunsStopIndex; ++lunIndex)
                     {
                         String[] LunInfo = (String[])luns[lunIndex];

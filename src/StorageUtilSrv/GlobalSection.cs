@@ -129,7 +129,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             if (Utils.IsStandalone())
             {
                 inodeCacheSize = "16384";
-                bufferCacheSize = "16M";
+                bufferCacheSize = (majorVer > 4) ? "32M" : "16M";
             }
             else if (Utils.IsK2Central())
             {
@@ -140,6 +140,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 inodeCacheSize = "131072";
                 bufferCacheSize = "256M";
+                journalSize = (majorVer > 4) ? "64M" : "32M";
                 if (CvfsUtils.IsSNFSver47())
                 {
                     fsBlockSize = "32768";

@@ -31,11 +31,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             try
             {
                 reader = new StreamReader(filePath);
-                String line = (reader.ReadLine() ?? "").TrimEnd(" ".ToCharArray());
-                while (line != null && line.Length > 0)
+                String line = reader.ReadLine();
+                while (line != null)
                 {
-                    string[] newLabel = Utils.Split(line, "\t");
-                    m_labelsList.Add(newLabel);
+                    string[] newLabel = Utils.Split(line.TrimEnd(" ".ToCharArray()), "\t");
+                    if (newLabel.Length > 0) // not a blank line
+                        m_labelsList.Add(newLabel);
 
                     line = reader.ReadLine();
                 }
@@ -87,6 +88,13 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             try
             {
+                foreach (String[] label in m_labelsList)
+                {
+                    if (label.Length < 3)
+                    {
+                        throw new Exception("Invalid label found when update the cvlabels file.");
+                    }
+                }
                 sw = new System.IO.StreamWriter(m_filePath, false);
 
                 foreach (String[] label in m_labelsList)

@@ -101,6 +101,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
                     // Use ticks (number of 100-nanosecond intervals since 1/1/0001) for token
                     token = DateTime.Now.Ticks;
+                    while (m_bindingLuns.ContainsKey(token)) token++; // two binds in one tick
 
                     if ((vendorName != "K2-RC6") || (fullBind != 0))
                     {
@@ -682,7 +683,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             int nControllerNumber = System.Convert.ToInt32(controllerName.TrimStart("Controller".ToCharArray()));
 
             ILuns luns = (ILuns)du;
-            if (luns.Count < 0)
+            if (luns.Count <= 0)
                 throw new Exception("No existing LUNs were found.");
 
             IEnumerator iLunsEnum = luns.GetEnumerator();
@@ -1494,7 +1495,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 int numberOfMatchedDisksInLun = 0;
                 int i = 0;
                 IEnumerator iter = disksList.GetEnumerator();
-                while (iter.MoveNext())
+                while (i < lunDisks.Length && iter.MoveNext())
                 {
                     if (((int)iter.Current) != lunDisks[i])
                     {

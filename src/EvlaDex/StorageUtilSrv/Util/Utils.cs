@@ -164,6 +164,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 throw new System.Exception("Failed to execute the command " + cmdLine + " " + arguments + ".");
             }
+            finally
+            {
+                proc.Dispose();
+            }
 
             return strContent;
         }
@@ -177,6 +181,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         public static StreamReader Execute(string cmdLine, string arguments, out int exitCode)
         {
             Process proc = new Process();
+            MemoryStream output = new MemoryStream();
             exitCode = 0;
 
             try
@@ -187,6 +192,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 proc.StartInfo.CreateNoWindow = true;
                 proc.StartInfo.RedirectStandardOutput = true;
                 proc.Start();
+                proc.StandardOutput.BaseStream.CopyTo(output); // read it all first: a full pipe would block the command
+                output.Position = 0;
                 proc.WaitForExit();
                 exitCode = proc.ExitCode;
             }
@@ -195,8 +202,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 throw new System.Exception("Failed to execute the command " + cmdLine + " " + arguments + ".");
             }
+            finally
+            {
+                proc.Dispose();
+            }
             
-            return proc.StandardOutput;
+            return new StreamReader(output);
         }
 
         public static bool IsStandalone()
@@ -209,10 +220,12 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         }
         public static bool IsSummit()
         {
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_PnPEntity");
-            foreach (ManagementObject pciDevice in searcher.Get())
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT DeviceID FROM Win32_PnPEntity"))
+            using (ManagementObjectCollection pciDevices = searcher.Get())
+            foreach (ManagementObject pciDevice in pciDevices)
             {
                 String pciID = pciDevice["DeviceID"].ToString().ToUpper();
+                pciDevice.Dispose();
                 if (pciID.StartsWith(@"PCI\VEN_1FCA&DEV_219A&SUBSYS_219A1FCA")) // old value
                 {
                     return true;
@@ -233,6 +246,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
         public static void Reboot() 
         {
+			AdjustToken();
 
 			for (int i=0; i< 2; i++)
 			{
@@ -255,6 +269,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 }
                 content = content.Substring(last+2, content.Length-last-2);
             }
+            if (content.IndexOf(contain) >= 0)
+            {
+                return content;
+            }
 
             throw new System.Exception("Line not found");
         }
@@ -272,6 +290,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                     resultArr.Add(line);
                 }
                 content = content.Substring(last + 2, content.Length - last - 2);
+            }
+            if (content.IndexOf(contain) >= 0)
+            {
+                resultArr.Add(content);
             }
             return resultArr;
         }
@@ -327,8 +349,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         {
             try
             {
-                if (Registry.LocalMachine.OpenSubKey("Software\\K2Central") != null)
+                RegistryKey k2CentralRegKey = Registry.LocalMachine.OpenSubKey("Software\\K2Central");
+                if (k2CentralRegKey != null)
                 {
+                    k2CentralRegKey.Close();
                     return true;
                 }
 
@@ -352,6 +376,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 }
 
                 string strTargetType = (string)k2CentralRegKey.GetValue("TargetType");
+                k2CentralRegKey.Close();
                 if (strTargetType == "0")
                 {
                     return K2_CENTRAL_TRANSMISSION;

@@ -105,8 +105,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 				m_customLevel = 1;
 			}
 
-			// Parse out rtios.
-			string rtiosLine = Utils.GetFirstLineContains( mediaStripe, "Rtios" );
+			// Parse out rtios: ToString() writes no Rtios line for a rate of 0 or less.
+			string rtiosLine = ( mediaStripe.IndexOf( "Rtios" ) >= 0 ) ? Utils.GetFirstLineContains( mediaStripe, "Rtios" ) : "Rtios 0";
 			string[] itemValue = rtiosLine.Split( " \r".ToCharArray() );
 			m_rtios = Convert.ToInt32( itemValue[1] );
 
@@ -358,7 +358,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 					result = "";
 					mediaStripeSettings = "Status UP\r\nExclusive No\r\n" + metaDataSetting +
 						"Read Enabled\r\nWrite Enabled\r\n" +
-						"StripeBreadth 128\r\n" +
+						"StripeBreadth " + m_mediaStripeBreadth.ToString() + "\r\n" +
 						(m_rtios > 0 ? "Rtios " + m_rtios + "\r\n" : "") +
 						"MultiPathMethod Static\r\n";
 				}
