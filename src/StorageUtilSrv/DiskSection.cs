@@ -46,8 +46,6 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
                                 Disk disk = new Disk(diskName, status, strType);
                                 m_diskList.Add(disk);
-
-                                diskIndex = diskSection.IndexOf("[Disk");
                             }
                         }
                     }

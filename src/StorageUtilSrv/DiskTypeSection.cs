@@ -47,8 +47,6 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
                                 DiskType newDiskType = new DiskType(diskType, strSector, iSectorSize);
                                 m_diskTypeList.Add(newDiskType);
-
-                                iTypeIndex = diskTypeSection.IndexOf("[DiskType");
                             }
                         }
                     }

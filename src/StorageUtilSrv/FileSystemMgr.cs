@@ -1796,9 +1796,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             else if (serverNum == 2)
             {
                 userCredentials.Impersonate();
+                bool firstIsLocal = IsLocalMachine((string)servers[0]);
 
                 // Stop failover monitor timer to prevent Failover 
-                if (IsLocalMachine((string)servers[0]))
+                if (firstIsLocal)
                 {
                     StopFailOverMonitorService((string)servers[1]);
                     System.Threading.Thread.Sleep(15000);
@@ -1813,8 +1814,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                     StopFsServices((string)servers[0]);
                 }
 
-                StopService("snmp", (string)servers[IsLocalMachine((string)servers[0]) ? 1 : 0]); // on the peer, as above
-                StopService("SvrMon", (string)servers[IsLocalMachine((string)servers[0]) ? 1 : 0]);
+                StopService("snmp", (string)servers[firstIsLocal ? 1 : 0]); // on the peer, as above
+                StopService("SvrMon", (string)servers[firstIsLocal ? 1 : 0]);
 
             }
             else

@@ -99,10 +99,6 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
                 foreach (String[] label in m_labelsList)
                 {
-                    if (label.Length < 3)
-                    {
-                        throw new Exception("Invalid label found when update the cvlabels file.");
-                    }
                     String line = label[0] + "\t" + label[1] + "\t" + label[2];
                     sw.WriteLine(line);
                 }
