@@ -329,8 +329,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 try
                 {
                     int exitCode;
-                    long one_gig_bytes = (long)(1024 * 1024 * 1024);
-                    long lmdSizeBytes = (long)(36 * one_gig_bytes); // 36 gigs
+                    long one_gig_bytes = 1024 * 1024 * 1024;
+                    long lmdSizeBytes = 36 * one_gig_bytes; // 36 gigs
                     string strLmdSize = lmdSizeBytes.ToString();
 
                     string streamResult = Utils.ExecuteProc("fsutil", " file createnew \"" + lmd + "\" " + strLmdSize, out exitCode);
@@ -411,8 +411,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 try
                 {
                     int exitCode;
-                    long one_gig_bytes = (long)(1024 * 1024 * 1024);                    
-                    long lmdSizeBytes = (long)(36 * one_gig_bytes); // 36 gigs
+                    long one_gig_bytes = 1024 * 1024 * 1024;                    
+                    long lmdSizeBytes = 36 * one_gig_bytes; // 36 gigs
                     string strLmdSize = lmdSizeBytes.ToString();
                     string streamResult = Utils.ExecuteProc("fsutil", " file createnew \"" + lmd + "\" " + strLmdSize, out exitCode);
                     if (exitCode != 0)
@@ -2572,7 +2572,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 ArrayList temp = (ArrayList)stripeDisksList[index];
 
                 //expand one disk group at a time
-                stripeDisksList[index] = (ArrayList)newStripeDisksList[index];
+                stripeDisksList[index] = newStripeDisksList[index];
                 cnfgFile.WriteToFile();
 
                 //stop fs service

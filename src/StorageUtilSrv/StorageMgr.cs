@@ -374,7 +374,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             int nControllerNumber = System.Convert.ToInt32(strControllerName.TrimStart("Controller".ToCharArray()));
 
             // downloadType = 0 - means that FC zone will not  be disabled; utility will decide which method pick - v1 or higher
-            du.LoadRaidMicrocodeInband( nControllerNumber, strFileName, (int)0 );
+            du.LoadRaidMicrocodeInband( nControllerNumber, strFileName, 0 );
         }
 
         public void LoadControllerMicrocodeEx(string strVendorName, string strControllerName, string strFileName, int downloadType)
@@ -859,7 +859,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         #region Private Functions
         private void CreateSingleVendorXml(int nIndex, XmlNode dataNode)
         {
-            IDiskUtil du = (IDiskUtil)m_diskUtils[nIndex];
+            IDiskUtil du = m_diskUtils[nIndex];
 
             if (du == null)
                 throw new NullReferenceException("No DiskUtil pointer.");
@@ -1452,7 +1452,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         {
             for (int i = 0; i < 10; i++)
             {
-                IDiskUtil du = (IDiskUtil)m_diskUtils[i];
+                IDiskUtil du = m_diskUtils[i];
                 if (du != null)
                 {
                     string szVendor = "";
