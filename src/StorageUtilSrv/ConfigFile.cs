@@ -210,7 +210,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             if (Utils.IsK2Central())
             {
-                DiskType metaDiskType = new DiskType(CvfsUtils.STRLOCALTYPE, "75497472", CvfsUtils.SECTORSIZE512);
+                DiskType metaDiskType = new DiskType(CvfsUtils.STRLOCALTYPE, Utils.K2_META_DATA_SIZE_IN_SECTORS, CvfsUtils.SECTORSIZE512);
                 diskTypeList.Add(metaDiskType);
             }
             else if (Utils.IsStandalone() && !m_isSummit)
@@ -218,18 +218,18 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 string metaSize = "0";
                 if (m_customLevel == 2)
                 {
-                    metaSize = "4000000";
+                    metaSize = Utils.SA_EX_RAID_META_DATA_SIZE_IN_SECTORS;
                 }
                 else
                 {
-                    metaSize = "1000000";
+                    metaSize = Utils.SA_META_DATA_SIZE_IN_SECTORS;
                 }
                 DiskType metaDiskType = new DiskType(CvfsUtils.STRLOCALTYPE, metaSize, CvfsUtils.SECTORSIZE512);
                 diskTypeList.Add(metaDiskType);
             }
             else if (!Utils.IsStandalone() && !m_isRedundant && !m_isSummit && m_customLevel == 0)
             {
-                DiskType metaDiskType = new DiskType(CvfsUtils.STRLOCALTYPE, "75497472", CvfsUtils.SECTORSIZE512);
+                DiskType metaDiskType = new DiskType(CvfsUtils.STRLOCALTYPE, Utils.NR_META_DATA_SIZE_IN_SECTORS, CvfsUtils.SECTORSIZE512);
                 diskTypeList.Add(metaDiskType);
             }
 

@@ -713,11 +713,11 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         {
             if (m_bIsSummit)
             {
-                return 0;
+                return Utils.SYS_TYPE_SUMMIT;
             }
             else
             {
-                return 1;
+                return Utils.SYS_TYPE_OTHER;
             }
         }//End of GetSystemType
 
@@ -1224,7 +1224,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             {
                 if (Utils.IsStandalone() && !SnfsCommon.IsDlcServer())
                 {
-                    primaryFsm = "192.168.200.200"; //Set to be an IP address.
+                    primaryFsm = Utils.STR_LOOPBACK_IP; //Set to be an IP address.
                 }
             }
 
@@ -1240,7 +1240,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 SnfsCommon snfsCommon = new SnfsCommon();
                 if (SnfsCommon.IsDlcServer())
                 {
-                    snfsCommon.WriteFSNameserversFile("localhost", "192.168.200.200"); // Local AND Peer
+                    snfsCommon.WriteFSNameserversFile("localhost", Utils.STR_LOOPBACK_IP); // Local AND Peer
                     return;
                 }
                 string strEffectivePrimaryFsm = primaryFsm;
@@ -1262,7 +1262,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 if (Utils.IsK2Central())
                 {
                     SnfsCommon snfsCommon = new SnfsCommon();
-                    snfsCommon.WriteFSNameserversFile("192.168.200.200", String.Empty);
+                    snfsCommon.WriteFSNameserversFile(Utils.STR_LOOPBACK_IP, String.Empty);
                 }
             }
         }//End of CreateFsmlistFile

@@ -16,7 +16,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
 	public class StorageMgr : MarshalByRefObject, IStorageMgr2, IStorageMgr
     {
-        private Interop.SanCom.IDiskUtil[] m_diskUtils = new Interop.SanCom.DiskUtil[10];	// pointer to DiskUtility instances(K-SITE, K-PORTL, K-SOLO, K2Media, etc.)
+        private Interop.SanCom.IDiskUtil[] m_diskUtils = new Interop.SanCom.DiskUtil[Utils.MAX_NUMBER_VENDORS];	// pointer to DiskUtility instances(K-SITE, K-PORTL, K-SOLO, K2Media, etc.)
         private int m_nVendorCount;		//	Real vendor count
 		private XmlDocument m_doc;
 		private XmlNamespaceManager m_manager;
@@ -957,7 +957,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             try
             {
-                du.GetControllerSlot(nControllerID, out primarySlotNumber, out slotNumberStr, 1);
+                du.GetControllerSlot(nControllerID, out primarySlotNumber, out slotNumberStr, Utils.PRIMARY_CONTROLLER);
                 CreateXMLAttribute("PrimarySlotNum", slotNumberStr, newNode);
             }
             catch
@@ -967,7 +967,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             try
             {
-                du.GetControllerIPAddress(nControllerID, ref primaryIPAddress, 1);
+                du.GetControllerIPAddress(nControllerID, ref primaryIPAddress, Utils.PRIMARY_CONTROLLER);
                 CreateXMLAttribute("PrimaryIP", Convert.ToString(primaryIPAddress), newNode);
             }
             catch
@@ -995,13 +995,13 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 string peerStatus;
                 switch (status)
                 {
-                    case 0:
+                    case Utils.PARTNER_ACTIVE:
                         peerStatus = "Online";
                         break;
-                    case 1:
+                    case Utils.PARTNER_MISSING:
                         peerStatus = "Missing";
                         break;
-                    case 2:
+                    case Utils.PARTNER_FAILED:
                         peerStatus = "Failed";
                         break;
                     default:
@@ -1020,7 +1020,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             try
             {
-                du.GetControllerSlot(nControllerID, out peerSlotNumber, out slotNumberStr, 0);
+                du.GetControllerSlot(nControllerID, out peerSlotNumber, out slotNumberStr, Utils.PEER_CONTROLLER);
                 CreateXMLAttribute("PeerSlotNum", slotNumberStr, newNode);
             }
             catch
@@ -1030,7 +1030,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             try
             {
-                du.GetControllerIPAddress(nControllerID, ref peerIPAddress, 0);
+                du.GetControllerIPAddress(nControllerID, ref peerIPAddress, Utils.PEER_CONTROLLER);
                 CreateXMLAttribute("PeerIP", Convert.ToString(peerIPAddress), newNode);
             }
             catch
@@ -1450,7 +1450,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
         private IDiskUtil GetCurrentDU(string strVendorName)
         {
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < Utils.MAX_NUMBER_VENDORS; i++)
             {
                 IDiskUtil du = m_diskUtils[i];
                 if (du != null)
