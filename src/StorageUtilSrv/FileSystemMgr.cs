@@ -541,8 +541,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
         ///</summary>
         public string  DeleteUnreferencedMovies()
         {          
-            string strResult = MediaDBUtils.DeleteUnreferencedMovies(GetMxDir());
-            return strResult;
+            return MediaDBUtils.DeleteUnreferencedMovies(GetMxDir());
         }
 
         /// <summary>
@@ -1329,7 +1328,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                 foreach (string[] sInfo in newDiskList)
                 {
                     string strDisk = sInfo[0];
-                    string answer = Utils.ExecuteProc(m_cvfsRoot + "\\bin\\cvlabel", "-fG -u " + strDisk);
+                    Utils.ExecuteProc(m_cvfsRoot + "\\bin\\cvlabel", "-fG -u " + strDisk);
                 }
             }
             catch (System.Exception exc)
@@ -2703,14 +2702,14 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             List<String> script = new List<String>();
             // we also need to make the windows version online - select and then set attributes
             script.Add(String.Format("select disk {0}", diskNumber));
-            script.Add(String.Format("attributes disk clear readonly"));
+            script.Add("attributes disk clear readonly");
 
-            script.Add(String.Format("clean"));
+            script.Add("clean");
             
-            script.Add(String.Format("create partition primary"));
+            script.Add("create partition primary");
 
             // Find volume device number
-            script.Add(String.Format("select partition 1"));
+            script.Add("select partition 1");
 
             DiskPartUtils.DiskPartRunScript(script.ToArray());
 
@@ -2731,7 +2730,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
 
             script.Add(String.Format("select disk {0}", diskNumber));
 
-            script.Add(String.Format("select partition 1"));
+            script.Add("select partition 1");
 
             script.Add(String.Format("select volume {0}", volumeNumber));
 
