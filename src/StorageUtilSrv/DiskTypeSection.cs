@@ -42,10 +42,10 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
                             int iSectSizeEnd = diskTypeSection.IndexOf("\r\n");
                             if (iSectSizeEnd > 0)
                             {
-                                string iSectorSize = diskTypeSection.Substring(0, iSectSizeEnd);
-                                iSectorSize = iSectorSize.Trim();
+                                string strSectorSize = diskTypeSection.Substring(0, iSectSizeEnd);
+                                strSectorSize = strSectorSize.Trim();
 
-                                DiskType newDiskType = new DiskType(diskType, strSector, iSectorSize);
+                                DiskType newDiskType = new DiskType(diskType, strSector, strSectorSize);
                                 m_diskTypeList.Add(newDiskType);
                             }
                         }

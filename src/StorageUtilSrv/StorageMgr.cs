@@ -219,8 +219,8 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             IDiskUtil du = GetCurrentDU(vendorName);
             int controllerNumber = System.Convert.ToInt32(controllerName.TrimStart("Controller".ToCharArray()));
 
-            string IPAdddr;
-            du.GetControllerSlot(controllerNumber, out slotNum, out IPAdddr, primary);
+            string slotNumberStr;
+            du.GetControllerSlot(controllerNumber, out slotNum, out slotNumberStr, primary);
         }
 
         public void GetDiskProductID(string vendorName, int nControllerNumber, int nDiskNumber, out string productID)
