@@ -64,7 +64,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J3_TellsTheSystemType()
+        public void TellsTheSystemType()
         {
             Assert.False(Fs.IsStandalone());
             Assert.Equal(1, Fs.GetSystemType());
@@ -74,7 +74,7 @@ namespace StorageUtilSrv.Tests
         [InlineData(@"PCI\VEN_1FCA&DEV_0010&SUBSYS_00101FCA&REV_01", 0)]
         [InlineData(@"pci\ven_1fca&dev_219a&subsys_219a1fca&rev_01", 0)]
         [InlineData(@"PCI\VEN_8086&DEV_1533&SUBSYS_00008086&REV_03", 1)]
-        public void J3_ASummitIsKnownByItsCard(string device, int systemType)
+        public void ASummitIsKnownByItsCard(string device, int systemType)
         {
             // In-process: the WMI stand-in lists the devices of STORAGEUTIL_PNP_DEVICES.
             ConfigFileTests.InstallSnfs();
@@ -92,7 +92,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J4_ListsTheLunsForANewFileSystem()
+        public void ListsTheLunsForANewFileSystem()
         {
             WriteDrives(Lun(1, Small, "20000009910A0000"), Lun(2, Big, "20000009910B0000"), Lun(3, Big, "SV0042", "LSI MegaRAID SAS"));
 
@@ -107,7 +107,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J5_GeneratesConfigurations()
+        public void GeneratesConfigurations()
         {
             WriteDrives(Lun(1, Small, "20000009910A0000"), Lun(2, Small, "20000009910A0001"), Lun(3, Big, "20000009910B0000"),
                 Lun(4, Big, "20000009910B0001"), Lun(5, Big, "20000009910C0000"), Lun(6, Big, "20000009910C0001"));
@@ -135,14 +135,14 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J5_RedundantWithoutMetadataDiskIsRefused()
+        public void RedundantWithoutMetadataDiskIsRefused()
         {
             Throws<ArgumentException>(() => Fs.CreateConfigFiles(false, true, 100, new ArrayList(), true, "", "K2Disk1", 0),
                 "The disk for metadata stripe or journal stripe is not specified.");
         }
 
         [Fact]
-        public void J6_MakesTheFileSystem()
+        public void MakesTheFileSystem()
         {
             WriteDrives(Lun(1, Big, "20000009910B0000"), Lun(2, Big, "20000009910B0001"));
             string cfg = Fs.CreateConfigFiles(false, true, 100, Fs.GetLogicalDisksInfo(), false, "", "", 0);
@@ -167,7 +167,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J7_ReadsAndChangesTheConfiguration()
+        public void ReadsAndChangesTheConfiguration()
         {
             string cfg = MakeFileSystem();
             string fs = "gvfs_" + Host;
@@ -192,7 +192,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J8_ExpandsByBandwidth()
+        public void ExpandsByBandwidth()
         {
             string cfg = MakeFileSystem();
             ArrayList newDisks = null;
@@ -221,7 +221,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J9_ExpandsByCapacity()
+        public void ExpandsByCapacity()
         {
             string cfg = MakeFileSystem();
             AddDrives(Lun(7, Big, "20000009910D0000"), Lun(8, Big, "20000009910D0001"), Lun(9, Big, "20000009910E0000"), Lun(10, Big, "20000009910E0001"));
@@ -244,7 +244,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J9_CapacityNeedsAMultipleOfTheFirstStripeGroup()
+        public void CapacityNeedsAMultipleOfTheFirstStripeGroup()
         {
             MakeFileSystem();
             AddDrives(Lun(7, Big, "20000009910D0000"), Lun(8, Big, "20000009910D0001"), Lun(9, Big, "20000009910E0000"));
@@ -253,7 +253,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J9_ExpandFsExRevertsTheCfgWhenTheUpdateFails()
+        public void ExpandFsExRevertsTheCfgWhenTheUpdateFails()
         {
             string cfg = MakeFileSystem();
             // A LUN that no drive carries: cvupdatefs refuses it.
@@ -272,7 +272,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J10_ChecksStopsAndRemounts()
+        public void ChecksStopsAndRemounts()
         {
             MakeFileSystem();
 
@@ -282,7 +282,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J11_FindsAndDeletesUnreferencedFilesAndMovies()
+        public void FindsAndDeletesUnreferencedFilesAndMovies()
         {
             // C:\profile, the profile folder, is /profile under MONO_IOMAP.
             Directory.CreateDirectory("/profile/mediadb");
@@ -309,7 +309,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J12_SetsTheWriteFilterForTheNextBoot()
+        public void SetsTheWriteFilterForTheNextBoot()
         {
             string state = Path.Combine(m_service.Scratch, "fbwf");
             try
@@ -328,7 +328,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J13_CreatesAWindowsFileSystemOnAnUnusedLun()
+        public void CreatesAWindowsFileSystemOnAnUnusedLun()
         {
             WriteDrives(Lun(1, Big, "20000009910B0000"), Lun(2, Big, "20000009910B0001"));
 
@@ -340,7 +340,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J14_ObsoleteCallsAnswerWithTheirError()
+        public void ObsoleteCallsAnswerWithTheirError()
         {
             Throws<Exception>(() => Fs.ExpandFileSystemBandwidth(), "Obsolete funcion is call.");
             Throws<Exception>(() => Fs.ExpandFileSystemCapacity(), "Obsolete funcion is call.");

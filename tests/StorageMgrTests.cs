@@ -53,7 +53,7 @@ namespace StorageUtilSrv.Tests
 
         // The shared service's registry is left as it is: Mono keeps a key it has opened until the key is finalized
         [Fact]
-        public void J3_K2CentralAnswersFromTheRegistry()
+        public void K2CentralAnswersFromTheRegistry()
         {
             string values = Path.Combine(m_service.Scratch, "registry", "LocalMachine", "software", "k2central", "values.xml");
             bool central = File.Exists(values);
@@ -62,7 +62,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J15_TreeListsVendorsControllersLunsAndFreeDisksOnceEachRefresh()
+        public void TreeListsVendorsControllersLunsAndFreeDisksOnceEachRefresh()
         {
             string tree = m_sm.PopulateStorageTree();
             Assert.Equal("K2-RC5 K2-RC6", Values(tree, "//ns:Vendor/@VendorName"));
@@ -75,7 +75,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J16_BindReportsProgressToCompleteAndUnbindFreesTheDisks()
+        public void BindReportsProgressToCompleteAndUnbindFreesTheDisks()
         {
             long token;
             int complete, percent, ranks, lunsPerRank;
@@ -99,7 +99,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J17_IdentifyAndStopIdentifyingDisksAndLuns()
+        public void IdentifyAndStopIdentifyingDisksAndLuns()
         {
             m_sm.IdentifyDisks("K2-RC5", "Controller0", new ArrayList { "Disk5", "Disk6" });
             m_sm.IdentifyLun("K2-RC5", "Controller0", "RANK0");
@@ -114,7 +114,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J18_ControllerSettingsAreKeptAndReadBack()
+        public void ControllerSettingsAreKeptAndReadBack()
         {
             int slot, raidTypes, count, total, exe, normal, abnormal, percent;
             uint ip, mask, gateway, trap1, trap2, trap3;
@@ -154,7 +154,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J19_DumpDisableExtractAndRebootControllers()
+        public void DumpDisableExtractAndRebootControllers()
         {
             Directory.CreateDirectory("/logs");
             m_sm.GetControllerDump("K2-RC5", "Controller1");
@@ -170,7 +170,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J20_ListAndLoadMicrocodeAndDiskFirmware()
+        public void ListAndLoadMicrocodeAndDiskFirmware()
         {
             ArrayList files, folders;
             Directory.CreateDirectory("/profile/microcode");
@@ -193,7 +193,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J21_DisableRebuildAndServiceDisks()
+        public void DisableRebuildAndServiceDisks()
         {
             string product;
             int speed;
@@ -215,7 +215,7 @@ namespace StorageUtilSrv.Tests
         }
 
         [Fact]
-        public void J22_RebootGoesToTheWin32ShutdownCall()
+        public void RebootGoesToTheWin32ShutdownCall()
         {
             // The shutdown privilege first (kernel32's GetCurrentProcess), then advapi32's InitiateSystemShutdownEx: neither loads under Mono, nothing reboots
             Assert.Contains("GetCurrentProcess", Assert.Throws<EntryPointNotFoundException>(() => m_sm.Reboot()).Message);
