@@ -968,7 +968,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             try
             {
                 du.GetControllerIPAddress(nControllerID, ref primaryIPAddress, Utils.PRIMARY_CONTROLLER);
-                CreateXMLAttribute("PrimaryIP", Convert.ToString(primaryIPAddress), newNode);
+                CreateXMLAttribute("PrimaryIP", primaryIPAddress, newNode);
             }
             catch
             {
@@ -1031,7 +1031,7 @@ namespace IxmeZo.Utility.StorageUtility.StorageUtilSrv
             try
             {
                 du.GetControllerIPAddress(nControllerID, ref peerIPAddress, Utils.PEER_CONTROLLER);
-                CreateXMLAttribute("PeerIP", Convert.ToString(peerIPAddress), newNode);
+                CreateXMLAttribute("PeerIP", peerIPAddress, newNode);
             }
             catch
             {
